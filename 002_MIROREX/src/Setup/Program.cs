@@ -105,9 +105,17 @@ namespace MIROREX.Setup {
             // overwrites matching files in place and any other old files stay in the bundle.
             try { if (Directory.Exists(BundleDir)) Directory.Delete(BundleDir, true); } catch { }
             Directory.CreateDirectory(BundleDir);
-            // The overwrite flag set to true lets extraction succeed over files left behind when
-            // the delete above did not complete.
-            ZipFile.ExtractToDirectory(zipPath, BundleDir, true);
+            // Each entry overwrites a file left behind when the delete above did not complete, and
+            // an entry that would land outside the bundle folder is refused.
+            string root = Path.GetFullPath(BundleDir) + Path.DirectorySeparatorChar;
+            using (var zip = ZipFile.OpenRead(zipPath))
+                foreach (var e in zip.Entries) {
+                    string dest = Path.GetFullPath(Path.Combine(root, e.FullName));
+                    if (!dest.StartsWith(root, StringComparison.OrdinalIgnoreCase))
+                        throw new IOException("The package holds a file outside the plugin folder: " + e.FullName);
+                    Directory.CreateDirectory(Path.GetDirectoryName(dest));
+                    if (e.Name.Length > 0) e.ExtractToFile(dest, true);
+                }
             // The package is already unpacked at this point, so a failure to remove the downloaded
             // zip is ignored rather than reported as an install failure.
             try { File.Delete(zipPath); } catch { }

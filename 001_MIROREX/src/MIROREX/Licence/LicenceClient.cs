@@ -10,6 +10,8 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Web.Script.Serialization;
 using Microsoft.Win32;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Security;
 
 namespace MIROREX.Licence
 {
@@ -595,8 +597,8 @@ namespace MIROREX.Licence
                           .Replace("\r", "").Replace("\n", "").Trim();
             byte[] der = Convert.FromBase64String(b);
             var rsa = RSA.Create();
-            int read;
-            rsa.ImportSubjectPublicKeyInfo(der, out read);          // SPKI DER
+            rsa.ImportParameters(DotNetUtilities.ToRSAParameters(
+                (RsaKeyParameters)PublicKeyFactory.CreateKey(der)));    // SPKI DER
             return rsa;
         }
     }
