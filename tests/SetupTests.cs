@@ -2,23 +2,44 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
-using MIROREX.Licence;
 using MIROREX.Setup;
 using Xunit;
-
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
+using static MIROREX.Tests.Helpers;
 
 namespace MIROREX.Tests {
     public class SetupTests {
-        internal static T Field<T>(object o, string name) {
-            return (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
+        /// <summary>A Setup window whose client talks to server.</summary>
+        private static SetupForm NewForm(string server) {
+            Environment.SetEnvironmentVariable("MIROREX_TEST_SERVER", server);
+            try { return new SetupForm(); } finally { Environment.SetEnvironmentVariable("MIROREX_TEST_SERVER", null); }
         }
 
-        internal static string NewDir() {
-            string d = Path.Combine(Path.GetTempPath(), "mirorex-test-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(d);
-            return d;
+        /// <summary>Fills both inputs, clicks button and waits until the inputs are enabled again.</summary>
+        private static string SignIn(SetupForm f, string button) {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            f.Show();
+            Field<TextBox>(f, "_id").Text = "buyer@example.com";
+            Field<TextBox>(f, "_pw").Text = "secret";
+            Field<Button>(f, button).PerformClick();
+            Assert.False(Field<Button>(f, "_trial").Enabled);
+            Pump(() => Field<Button>(f, "_trial").Enabled);
+            Assert.True(Field<TextBox>(f, "_id").Enabled && Field<TextBox>(f, "_pw").Enabled && Field<Button>(f, "_activate").Enabled);
+            return Field<Label>(f, "_status").Text;
+        }
+
+        [Fact]
+        public void TrialAndInstallShowTheServersRefusal() {
+            foreach (string button in new[] { "_trial", "_activate" })
+                using (var f = NewForm(StandIn))
+                    Assert.Equal("  No account for buyer@example.com on this stand-in licence server.", SignIn(f, button));
+        }
+
+        [Fact]
+        public void AnUnreachableServerIsSaid() {
+            using (var f = NewForm("http://127.0.0.1:" + FreePort()))
+                Assert.Matches(@"^  Cannot reach the licence server \(\w+\)\.$", SignIn(f, "_trial"));
         }
 
         [Fact]
@@ -56,14 +77,6 @@ namespace MIROREX.Tests {
             } finally {
                 Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
             }
-        }
-
-        [Fact]
-        public void ProductKeyLoadsAndAFreshPcHasNoLicence() {
-            var c = new LicenceClient(LicenceConfig.Code, LicenceConfig.Name, "setup", LicenceConfig.Server,
-                LicenceConfig.PublicKey, LicenceConfig.StoreUrl, NewDir());
-            Assert.True(c.TamperOk());
-            Assert.Equal(LicState.None, c.Status().State);
         }
     }
 }

@@ -60,7 +60,7 @@ namespace MIROREX.Licence
                              string publicKeyPem, string storeUrl = null, string dataDir = null)
         {
             Code = code; Name = name; Version = version;
-            Server = server.TrimEnd('/'); StoreUrl = storeUrl;
+            Server = (Environment.GetEnvironmentVariable("MIROREX_TEST_SERVER") ?? server).TrimEnd('/'); StoreUrl = storeUrl;   // local test hook
             _pub = RsaFromPem(publicKeyPem);
             _dir = dataDir ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
                                            "MIROREX", "licences");
