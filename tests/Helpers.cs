@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
+using MIROREX.Licence;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -27,6 +28,11 @@ namespace MIROREX.Tests {
             int port = ((IPEndPoint)t.LocalEndpoint).Port;
             t.Stop();
             return port;
+        }
+
+        /// <summary>The product's client, version 1.0, with its own data folder.</summary>
+        internal static LicenceClient Client(string server, string dir) {
+            return new LicenceClient(LicenceConfig.Code, LicenceConfig.Name, "1.0", server, LicenceConfig.PublicKey, LicenceConfig.StoreUrl, dir);
         }
 
         internal static T Field<T>(object o, string name) {

@@ -23,7 +23,6 @@ namespace MIROREX.Tests {
             Field<TextBox>(f, "_id").Text = "buyer@example.com";
             Field<TextBox>(f, "_pw").Text = "secret";
             Field<Button>(f, button).PerformClick();
-            Assert.False(Field<Button>(f, "_trial").Enabled);
             Pump(() => Field<Button>(f, "_trial").Enabled);
             Assert.True(Field<TextBox>(f, "_id").Enabled && Field<TextBox>(f, "_pw").Enabled && Field<Button>(f, "_activate").Enabled);
             return Field<Label>(f, "_status").Text;

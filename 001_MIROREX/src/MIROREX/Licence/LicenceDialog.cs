@@ -29,7 +29,7 @@ namespace MIROREX.Licence
         {
             _c = c;
             Text = c.Name + " -- Licence";
-            Width = 460; Height = 420;
+            Width = 460; Height = 456;
             FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; StartPosition = FormStartPosition.CenterScreen;
             var head = new Label { Text = c.Name + "   v" + c.Version, Dock = DockStyle.Top, Height = 44, BackColor = Color.FromArgb(29, 78, 216), ForeColor = Color.White, Font = new Font(Font.FontFamily, 12, FontStyle.Bold), Padding = new Padding(10, 10, 0, 0) };
             var mid = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 110, Padding = new Padding(10, 6, 10, 0), FlowDirection = FlowDirection.TopDown, WrapContents = false };
@@ -37,7 +37,7 @@ namespace MIROREX.Licence
             mid.Controls.Add(new Label { Text = "Password", AutoSize = true }); mid.Controls.Add(_pw);
             var row1 = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 40, Padding = new Padding(10, 4, 0, 0) };
             row1.Controls.AddRange(new Control[] { _bLogin, _bTrial, _bRenew });
-            var row2 = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 40, Padding = new Padding(10, 0, 0, 0) };
+            var row2 = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 76, Padding = new Padding(10, 0, 0, 0) };
             row2.Controls.AddRange(new Control[] { _bRefresh, _bFree, _bImport, _bCode, _bUpdate });
             // Docked controls are laid out from the end of the collection first, so listing row2
             // first and head last stacks head at the top and row2 at the bottom.
@@ -95,7 +95,7 @@ namespace MIROREX.Licence
             // The update button is shown only when an update version is reported, and its caption
             // names that version.
             _bUpdate.Visible = _c.UpdateAvailable() != null;
-            if (_bUpdate.Visible) _bUpdate.Text = "Update to " + _c.UpdateAvailable();
+            if (_c.UpdateAvailable() != null) _bUpdate.Text = "Update to " + _c.UpdateAvailable();
         }
     }
 }
