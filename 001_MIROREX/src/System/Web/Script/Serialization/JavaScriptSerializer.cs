@@ -22,7 +22,8 @@ namespace System.Web.Script.Serialization
             // List, string, long, double or bool instead of JsonElement, which the casts in the
             // licence client need.
             if (typeof(T) == typeof(Dictionary<string, object>))
-                return (T)(object)ToDict(JsonDocument.Parse(s).RootElement);
+                using (var doc = JsonDocument.Parse(s))
+                    return (T)(object)ToDict(doc.RootElement);
             return JsonSerializer.Deserialize<T>(s);
         }
 
